@@ -223,9 +223,10 @@ public partial class App : Application
         for (int i = 0; i < 10; i++)
         {
             EventWaitHandle ev;
+            bool created;
             // Created is false when the name already exists, which means an earlier instance still
             // holds it. Up to 10 tries, 300 ms apart, wait about 3 seconds in all.
-            try { ev = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, ExitEventName, out var created, acl); }
+            try { ev = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, ExitEventName, out created, acl); }
             catch (Exception ex) when (ex is UnauthorizedAccessException or WaitHandleCannotBeOpenedException or IOException)
             { Thread.Sleep(300); continue; }
 
@@ -456,7 +457,7 @@ public partial class App : Application
         }
         // Any open account window is replaced, so only one exists at a time.
         _accountWin?.Close();
-        var w = new AccountWindow(subscribeOnly: true);
+        var w = new AccountWindow(upgrade: true);
         w.Closed += (_, _) => { if (ReferenceEquals(_accountWin, w)) _accountWin = null; };
         _accountWin = w;
         w.Show();

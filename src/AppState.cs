@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows.Threading;
 using Belvozo.Services;
 using Belvozo.Services.Account;

@@ -227,7 +227,7 @@ public sealed class UsageStore : IDisposable
         return list;
     }
 
-    public List<(string key, long bytesIn, long bytesOut)> UsageByHost(DateTime from, DateTime to, string? appKey = null)
+    public List<(string remote, long bytesIn, long bytesOut)> UsageByHost(DateTime from, DateTime to, string? appKey = null)
     {
         var list = new List<(string, long, long)>();
         lock (_lock)
@@ -246,7 +246,7 @@ public sealed class UsageStore : IDisposable
         return list;
     }
 
-    public List<(string key, long bytesIn, long bytesOut)> UsageByDay(DateTime from, DateTime to)
+    public List<(string day, long bytesIn, long bytesOut)> UsageByDay(DateTime from, DateTime to)
     {
         var list = new List<(string, long, long)>();
         lock (_lock)
@@ -284,7 +284,7 @@ public sealed class UsageStore : IDisposable
             while (r.Read()) list.Add(new AlertEntry
             {
                 Time = ParseTime(r, 0, DateTime.MinValue),
-                Kind = r.IsDBNull(1) ? AlertKind.AppBlocked : (AlertKind)r.GetInt32(1),
+                Kind = r.IsDBNull(1) ? AlertKind.Blocked : (AlertKind)r.GetInt32(1),
                 Title = Str(r, 2), Message = Str(r, 3),
                 AppKey = r.IsDBNull(4) ? null : r.GetString(4)
             });

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Belvozo.Services;
-using Belvozo.Services.Firewall;
 
 namespace Belvozo.Views;
 

@@ -116,8 +116,8 @@ public partial class AskWindow : Window
         if (resolved != null && req == _current) ShowDestination(req, resolved);
     }
 
-    private void Allow_Click(object s, RoutedEventArgs e) { if (_current != null) AppState.Current.Decide(_current.App, true, persist: true); }
-    private void Block_Click(object s, RoutedEventArgs e) { if (_current != null) AppState.Current.Decide(_current.App, false, persist: true); }
+    private void Allow_Click(object s, RoutedEventArgs e) { if (_current != null) AppState.Current.Decide(_current.App, true, remember: true); }
+    private void Block_Click(object s, RoutedEventArgs e) { if (_current != null) AppState.Current.Decide(_current.App, false, remember: true); }
     private void AllowAll_Click(object s, RoutedEventArgs e) => AppState.Current.DecideAllPending(true);
     private void Later_Click(object s, RoutedEventArgs e) { if (_current != null) AppState.Current.Later(_current); }
 

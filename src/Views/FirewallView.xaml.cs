@@ -86,11 +86,11 @@ public partial class FirewallView : UserControl, IRefreshable
 
     private void Allow_Click(object? s, RoutedEventArgs e)
     {
-        if ((s as Button)?.Tag is AppEntry a) AppState.Current.Decide(a, true, persist: true);
+        if ((s as Button)?.Tag is AppEntry a) AppState.Current.Decide(a, true, remember: true);
     }
     private void Block_Click(object? s, RoutedEventArgs e)
     {
-        if ((s as Button)?.Tag is AppEntry a) AppState.Current.Decide(a, false, persist: true);
+        if ((s as Button)?.Tag is AppEntry a) AppState.Current.Decide(a, false, remember: true);
     }
     private void Reset_Click(object? s, RoutedEventArgs e)
     {

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using Belvozo.Collectors;
 
 namespace Belvozo.Views;
 

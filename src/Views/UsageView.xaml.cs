@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Belvozo.Data;
-using Belvozo.Models;
 
 namespace Belvozo.Views;
 
