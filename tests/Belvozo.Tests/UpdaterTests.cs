@@ -94,7 +94,7 @@ public class UpdaterTests
         Environment.SetEnvironmentVariable(LicenseKeys.ApiBaseVariable, null);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
