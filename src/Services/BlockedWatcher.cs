@@ -56,7 +56,8 @@ public sealed class BlockedWatcher : IDisposable
             if (p.Count < 8 || p[2].Value?.ToString() != Outbound) return;
             Blocked?.Invoke(new BlockedAttempt
             {
-                Pid = Convert.ToInt32(p[0].Value),
+                // Declared a pointer: the reader may hand it over as IntPtr, which isn't IConvertible.
+                Pid = p[0].Value is IntPtr pid ? (int)pid : Convert.ToInt32(p[0].Value),
                 ExePath = DrivePath(p[1].Value?.ToString() ?? ""),
                 RemoteAddress = p[5].Value?.ToString() ?? "",
                 RemotePort = Convert.ToInt32(p[6].Value),
