@@ -431,7 +431,7 @@ public partial class App : Application
             switch (n.Kind)
             {
                 case "trial": ShowSubscribe(); break;
-                case "offline":                         // offline grace ran out
+                case "offline":                         // offline grace running out
                     await Account.RefreshAsync(silent: true);
                     // Still offline after the refresh, so the user gets told instead of seeing
                     // nothing happen.

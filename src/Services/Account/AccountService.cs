@@ -50,7 +50,6 @@ public sealed class AccountService : Observable
         Current = this;
         _file = Path.Combine(DataDir.Current, FileName);
         Load();
-        _expiryKey = Expiry?.Key;
         // The running program must notice a lapse.
         new DispatcherTimer(RecheckEvery, DispatcherPriority.Background, async (_, _) => await RefreshAsync(false), ui).Start();
     }
@@ -109,10 +108,15 @@ public sealed class AccountService : Observable
         get
         {
             if (!IsSignedIn) return null;
-            if (ServerState == AccountState.Active && GraceOver)
-                return new("offline", "offline:" + _lastCheck?.ToString("yyyyMMddHHmm"), 0,
-                    "NetConnector can't check your subscription",
-                    $"NetConnector hasn't reached its server for {OfflineGrace.Days} days, so Ask to Connect is off. Connect to the internet and click Renew.");
+            // In the grace's last days while still active (Renew checks again), and past it.
+            if (ServerState == AccountState.Active && (GraceOver || _lastCheck + OfflineGrace - DateTime.UtcNow <= NoticeWindow))
+            {
+                int left = DaysUntil(_lastCheck + OfflineGrace);
+                return new("offline", (GraceOver ? "offline-over:" : "offline:") + _lastCheck?.ToString("yyyyMMddHHmm"), left,
+                    "NetConnector can't check your subscription", GraceOver
+                        ? $"NetConnector hasn't reached its server for {OfflineGrace.Days} days, so Ask to Connect is off. Connect to the internet: NetConnector checks again and turns it back on."
+                        : $"Ask to Connect turns off in {Days(left)} unless NetConnector can check your subscription. Connect to the internet and click Renew.");
+            }
             var e = Entitlement;
             if (e.PaymentFailed)
                 return new("payment", "payment:" + e.EndsAt?.ToString("yyyyMMdd"), DaysUntil(e.EndsAt),
@@ -217,7 +221,8 @@ public sealed class AccountService : Observable
     {
         Raise(string.Empty);
         StateChanged?.Invoke();
-        var key = Expiry?.Key;
+        // The notice, its days left or the day: App drops what it has already shown.
+        var key = Expiry is { } n ? $"{n.Key}:{n.DaysLeft}:{DateTime.Today:yyyyMMdd}" : null;
         if (key == _expiryKey) return;
         _expiryKey = key;
         ExpiryChanged?.Invoke();
