@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace Belvozo;
@@ -26,6 +27,8 @@ public sealed class TrayIcon : IDisposable
             requests.Enabled = n > 0;
         };
 
+        // Elevated, the icon is added again after an Explorer start only if "TaskbarCreated" gets through.
+        ChangeWindowMessageFilter(RegisterWindowMessage("TaskbarCreated"), MsgFltAdd);
         _icon = new NotifyIcon
         {
             Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!),
@@ -40,6 +43,14 @@ public sealed class TrayIcon : IDisposable
 
     public void Notify(string title, string message) =>
         _icon.ShowBalloonTip(5000, title, string.IsNullOrEmpty(message) ? title : message, ToolTipIcon.Info);
+
+    private const uint MsgFltAdd = 1;
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern uint RegisterWindowMessage(string message);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool ChangeWindowMessageFilter(uint message, uint flag);
 
     public void Dispose()
     {
