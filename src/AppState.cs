@@ -587,7 +587,16 @@ public sealed class AppState : Observable, IDisposable
                     AddAlert(AlertKind.Info, "Ask to connect disabled", "Outbound connections are allowed by default again.");
             });
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // Cleared so the 20-second re-check resumes and snaps the switch to what Windows
+            // reports.
+            _ui.BeginInvoke(() =>
+            {
+                _policyPending = false;
+                AddAlert(AlertKind.Info, "Could not change the firewall policy", ex.Message);
+            });
+        }
         finally { _ruleLock.Release(); }
     }
 
@@ -985,6 +994,7 @@ public sealed class AppState : Observable, IDisposable
         ResetRule(app);
         Apps.Remove(app);
         _appIndex.Remove(app.Key);
+        Store.DeleteApp(app.Key);
     }
 
     // One batched netsh call instead of one per rule, and never on the render thread.
@@ -994,10 +1004,10 @@ public sealed class AppState : Observable, IDisposable
         foreach (var a in Apps) if (a.State != FirewallState.Ask) { a.State = FirewallState.Ask; Store.UpsertApp(a); }
         _repair.Clear();
         _snoozed.Clear();
-        _ = RuleWrite(FirewallService.RemoveAllRules);
-        // With blocking on, the essentials are allowed again and synced, or the network stack
-        // would be cut off.
-        if (AskMode) { EnsureSystemEssentials(); _ = Task.Run(SyncRules); }
+        var removal = RuleWrite(FirewallService.RemoveAllRules);
+        // With blocking on, the essentials are allowed again and synced after the removal, or the
+        // network stack would be cut off.
+        if (AskMode) { EnsureSystemEssentials(); _ = Task.Run(async () => { await removal; await SyncRules(); }); }
     }
 
     public void AddAlert(AlertKind kind, string title, string? message, AppEntry? app = null)
