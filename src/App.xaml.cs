@@ -104,7 +104,7 @@ public partial class App : Application
         };
         AppDomain.CurrentDomain.UnhandledException += (_, ex) =>
             CrashLog.Write("fatal: " + ex.ExceptionObject);
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, ex) =>
+        TaskScheduler.UnobservedTaskException += (_, ex) =>
         {
             CrashLog.Write("background: " + ex.Exception);
             ex.SetObserved();   // keep the monitor timer and everything else going

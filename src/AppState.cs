@@ -1048,11 +1048,10 @@ public sealed class AppState : Observable, IDisposable
                             known = new DeviceEntry { Ip = ip, Mac = mac };
                             Devices.Add(known);
                             AddAlert(AlertKind.NewDevice, "New device on the network", $"{ip}  ({mac})");
-                            var d = known;
                             _ = Task.Run(async () =>
                             {
                                 var h = await DeviceScanner.ResolveAsync(ip);
-                                if (h != null) await _ui.BeginInvoke(() => { d.HostName = h; Store.UpsertDevice(d); });
+                                if (h != null) await _ui.BeginInvoke(() => { known.HostName = h; Store.UpsertDevice(known); });
                             });
                         }
                         known.LastSeen = now;

@@ -44,7 +44,7 @@ public sealed class TrafficGraph : FrameworkElement
     {
         double w = ActualWidth, h = ActualHeight;
         if (w < 10 || h < 10) return;
-        double left = ShowLabels ? 0 : 0, right = 0, bottom = ShowLabels ? 18 : 0;
+        double left = 0, right = 0, bottom = ShowLabels ? 18 : 0;
         double top = ShowLabels ? 14 : 2;
         double W = w - left, H = h - bottom - top;
 
@@ -166,11 +166,10 @@ public sealed class TrafficGraph : FrameworkElement
 
     private FormattedText MakeText(string s, double size, byte alpha)
     {
-        var ft = new FormattedText(s, System.Globalization.CultureInfo.InvariantCulture,
+        return new FormattedText(s, System.Globalization.CultureInfo.InvariantCulture,
             FlowDirection.LeftToRight, _font, size,
             new SolidColorBrush(Color.FromArgb(alpha, 29, 29, 31)),
             VisualTreeHelper.GetDpi(this).PixelsPerDip);
-        return ft;
     }
 
     private void DrawText(DrawingContext dc, string s, double x, double y, double size, byte alpha)

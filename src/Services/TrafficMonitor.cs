@@ -38,8 +38,7 @@ public sealed class TrafficMonitor : IDisposable
             // A previously crashed/elevated instance may still hold the
             // session name; reuse-or-clear it once.
             TraceEventSession.GetActiveSession("BelvozoKernel")?.Dispose();
-            _session = new TraceEventSession("BelvozoKernel",
-                Microsoft.Diagnostics.Tracing.Session.TraceEventSessionOptions.Create)
+            _session = new TraceEventSession("BelvozoKernel", TraceEventSessionOptions.Create)
             { StopOnDispose = true };
             _session.EnableKernelProvider(
                 KernelTraceEventParser.Keywords.NetworkTCPIP, KernelTraceEventParser.Keywords.None);

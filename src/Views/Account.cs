@@ -160,7 +160,6 @@ public partial class AccountWindow : Window
         // Failures go to ErrorText and are not rethrown, so callers track success with their own
         // flag or check state afterwards.
         try { await work(); }
-        catch (ApiException ex) { SetError(ex.Message); }
         catch (Exception ex) { SetError(ex.Message); }
         finally { button.IsEnabled = true; button.Content = label; }
     }
@@ -238,9 +237,9 @@ public partial class AccountWindow : Window
         return true;
     }
 
-    private void Password_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void Password_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key != System.Windows.Input.Key.Enter) return;
+        if (e.Key != Key.Enter) return;
         if (sender == SignInPassword) SignIn_Click(sender, e);
         else if (sender == SignUpPassword) SignUp_Click(sender, e);
         else if (sender == ResetPassword) Reset_Click(sender, e);

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Automation.Peers;
 using Belvozo.Services;
-using MediaAnimation = System.Windows.Media.Animation;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
@@ -55,7 +54,7 @@ public partial class AskWindow : Window
         // Starts offset by its own width, so the card begins fully off-screen to the right.
         var anim = new DoubleAnimation(ActualWidth, 0, TimeSpan.FromMilliseconds(320))
         {
-            EasingFunction = new CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
+            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         };
         Slide.BeginAnimation(TranslateTransform.XProperty, anim);
     }
@@ -108,7 +107,7 @@ public partial class AskWindow : Window
     private async Task ResolveAsync(AskRequest req)
     {
         if (AppState.Current.HostNameFor(req.RemoteAddress) != null) return;
-        var lookup = DeviceScanner.ResolveAsync(req.RemoteAddress!);
+        var lookup = DeviceScanner.ResolveAsync(req.RemoteAddress);
         // On timeout the lookup keeps running, but its result is ignored.
         if (await Task.WhenAny(lookup, Task.Delay(2000)) != lookup) return;   // give up after 2s
         string? resolved = await lookup;
