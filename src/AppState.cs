@@ -500,7 +500,7 @@ public sealed class AppState : Observable, IDisposable
         await Task.Delay(TimeSpan.FromSeconds(20));
         while (true)
         {
-            try { var (usage, alerts, hosts, transient) = Store.RunMaintenance(90, 2000); if (usage + alerts + hosts + transient > 0) CrashLog.Write($"maintenance: removed {usage} old usage rows, {alerts} old alerts, {hosts} unused host names, {transient} per-PID app entries"); }
+            try { var (usage, alerts, hosts, transient) = Store.RunMaintenance(UsageStore.UsageRetentionDays, UsageStore.MaxStoredAlerts); if (usage + alerts + hosts + transient > 0) CrashLog.Write($"maintenance: removed {usage} old usage rows, {alerts} old alerts, {hosts} unused host names, {transient} per-PID app entries"); }
             catch (Exception ex) { CrashLog.Write("maintenance failed: " + ex.Message); }
             // Runs on the UI thread because it reads and changes Apps.
             try { await _ui.InvokeAsync(CleanupRemovedVersions); }
