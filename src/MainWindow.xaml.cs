@@ -134,7 +134,7 @@ namespace Belvozo
             if (_views.TryGetValue("Firewall", out var v) && v is FirewallView fv) fv.Select(app);
         }
 
-        /// <summary>Called from blocked-URL notifications to jump to the account page.</summary>
+        /// <summary>Called when the account window is asked for while the account is active.</summary>
         public void ShowAccountPage() => NavAccount.IsChecked = true;
 
         private void ExpiryAction_Click(object sender, RoutedEventArgs e) => (Application.Current as App)?.HandleExpiryAction();
