@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Automation.Peers;
 using Belvozo.Services;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
